@@ -30,6 +30,6 @@ public sealed class Plugin : BaseUnityPlugin
     {
         EnemyEvents.Unbind();
         Levels.RestoreAll();
-        _harmony?.UnpatchSelf();
+        _harmony?.UnpatchAll(_harmony.Id);
     }
 }

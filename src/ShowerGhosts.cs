@@ -132,7 +132,7 @@ namespace SolraTia
                     // The target is switched before the spawn event and ownership change so both
                     // refer to the new haunted player.
                     ChangeTarget(ghost, target);
-                    EnemyEvents.Send(EnemyEvents.Action.Spawn, ghost, otherId, position, Vector3.zero);
+                    EnemyEvents.Send(EnemyEvents.Ghost, ghost, otherId, position, Vector3.zero);
                     // Ownership follows the haunted player, whose client runs the haunt logic.
                     ghost.ChangeOwnershipOfEnemy(target.actualClientId);
                     visit.Used(id);
