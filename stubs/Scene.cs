@@ -26,6 +26,8 @@ public static class Scene
     ];
 
     public static Dictionary<Type, EnemyType> EnemyTypes { get; } = new();
+    public static NetworkManager Server { get; private set; }
+    public static NetworkManager Client { get; private set; }
 
     private static GameObject Prefab(string name, params Type[] components)
     {
@@ -56,9 +58,9 @@ public static class Scene
     public static void Build(bool host = true, int seed = 1234)
     {
         Engine.Reset();
-        var server = new NetworkManager(NetworkManager.ServerClientId);
-        var client = new NetworkManager(1);
-        NetworkManager.Singleton = host ? server : client;
+        Server = new NetworkManager(NetworkManager.ServerClientId);
+        Client = new NetworkManager(1);
+        NetworkManager.Singleton = host ? Server : Client;
 
         EnemyTypes.Clear();
         foreach (Type type in s_outsideEnemies.Concat(s_insideEnemies))
