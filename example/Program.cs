@@ -39,7 +39,7 @@ Console.WriteLine($"scrap {level.minScrap}..{level.maxScrap}, power {level.maxEn
 Console.WriteLine($"spawn curve at noon {level.enemySpawnChanceThroughoutDay.Evaluate(0.5f):F2}, mines at most {level.spawnableMapObjects[0].numberToSpawn.Evaluate(1):F2}");
 manager.SpawnScrapInLevel();
 manager.SpawnMapObjects();
-foreach (EnemyVent vent in Object.FindObjectsOfType<EnemyVent>().Take(3))
+foreach (EnemyVent vent in Object.FindObjectsOfType<EnemyVent>())
 {
     manager.AssignRandomEnemyToVent(vent);
     manager.SpawnEnemyFromVent(vent);
@@ -52,7 +52,7 @@ Console.WriteLine("== Landing");
 round.OnShipLandedMiscEvents();
 while (TimeOfDay.Instance.normalizedTimeOfDay < 16.5f / TimeOfDay.Instance.numberOfHours) Engine.Step(1f);
 foreach (EnemyAI enemy in manager.SpawnedEnemies)
-    Console.WriteLine($"enemy {enemy.enemyType.enemyName} {(enemy.isOutside ? "outside" : "inside")} at {enemy.transform.position}");
+    Console.WriteLine($"enemy {enemy.enemyType.enemyName} {(enemy.isOutside ? "outside" : "inside")} at {enemy.transform.position}{(enemy is CadaverBloomAI { hasBurst: true } bloom ? $", burst toward {bloom.burstTarget.name}" : "")}");
 Console.WriteLine($"mines placed: {Object.FindObjectsOfType<Landmine>().Length}, spike traps: {Object.FindObjectsOfType<SpikeRoofTrap>().Length}");
 foreach (Volume volume in Object.FindObjectsOfType<Volume>())
     foreach (Fog fog in volume.sharedProfile.components.OfType<Fog>())

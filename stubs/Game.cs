@@ -215,8 +215,10 @@ public sealed class RoundManager : NetworkBehaviour
         return pool[roll];
     }
 
+    // Picks by weight among the level's indoor enemies that are still under their cap.
     public void AssignRandomEnemyToVent(EnemyVent vent)
-        => vent.enemyType = Pick(new System.Random(StartOfRound.Instance.randomMapSeed + SpawnedEnemies.Count), currentLevel.Enemies, x => x.rarity).enemyType;
+        => vent.enemyType = Pick(new System.Random(StartOfRound.Instance.randomMapSeed + SpawnedEnemies.Count),
+            currentLevel.Enemies.Where(x => SpawnedEnemies.Count(e => e.enemyType == x.enemyType) < x.enemyType.MaxCount).ToList(), x => x.rarity).enemyType;
 
     public void SpawnEnemyFromVent(EnemyVent vent)
     {
