@@ -22,7 +22,7 @@ namespace Unity.Netcode
         internal static readonly List<NetworkManager> s_peers = new();
 
         // The peer this process plays; the others are the machines it talks to.
-        public static NetworkManager Singleton { get; set; }
+        public static NetworkManager Singleton { get; internal set; }
         public ulong LocalClientId { get; }
         public bool IsServer { get; }
         public CustomMessagingManager CustomMessagingManager { get; }
