@@ -4,7 +4,6 @@ using System;
 using System.Linq;
 using SolraTia;
 using StandIn;
-using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.HighDefinition;
@@ -52,7 +51,7 @@ Console.WriteLine("== Landing");
 round.OnShipLandedMiscEvents();
 while (TimeOfDay.Instance.normalizedTimeOfDay < 16.5f / TimeOfDay.Instance.numberOfHours) Engine.Step(1f);
 foreach (EnemyAI enemy in manager.SpawnedEnemies)
-    Console.WriteLine($"enemy {enemy.enemyType.enemyName} {(enemy.isOutside ? "outside" : "inside")} at {enemy.transform.position}{(enemy is CadaverBloomAI { hasBurst: true } bloom ? $", burst toward {bloom.burstTarget.name}" : "")}");
+    Console.WriteLine($"enemy {enemy.enemyType.enemyName} {(enemy.isOutside ? "outside" : "inside")} at {enemy.transform.position}{(enemy is CadaverBloomAI { hasBurst: true } bloom ? $", burst toward {bloom.burstTarget.gameObject.name}" : "")}");
 Console.WriteLine($"mines placed: {Object.FindObjectsOfType<Landmine>().Length}, spike traps: {Object.FindObjectsOfType<SpikeRoofTrap>().Length}");
 foreach (Volume volume in Object.FindObjectsOfType<Volume>())
     foreach (Fog fog in volume.sharedProfile.components.OfType<Fog>())
@@ -61,7 +60,7 @@ foreach (Volume volume in Object.FindObjectsOfType<Volume>())
 Console.WriteLine("== Leaving");
 round.shipIsLeaving = true;
 round.ShipHasLeft();
-Console.WriteLine($"mines left: {Object.FindObjectsOfType<Landmine>().Count(x => x.GetComponent<NetworkObject>().IsSpawned)}");
+Console.WriteLine($"mines left: {Object.FindObjectsOfType<Landmine>().Length}");
 
 Console.WriteLine("== End");
 Object.Destroy(round.gameObject);
