@@ -129,7 +129,7 @@ namespace SolraTia
                         throw new InvalidOperationException("No valid nearby ghost spawn point for shower transfer.");
                     }
 
-                    // The target is switched before the spawn event and ownership change so both
+                    // The target is switched before the Ghost event and ownership change so both
                     // refer to the new haunted player.
                     ChangeTarget(ghost, target);
                     EnemyEvents.Send(EnemyEvents.Ghost, ghost, otherId, position, Vector3.zero);
