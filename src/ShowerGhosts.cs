@@ -122,11 +122,11 @@ namespace SolraTia
                         position = hit.position;
                     }
 
-                    // No node found means the ghost would have nowhere to appear, so the transfer
-                    // fails loudly.
+                    // No node found means the ghost would have nowhere to appear, so it stays and
+                    // the visit is left unspent for a later frame.
                     if (float.IsPositiveInfinity(closest))
                     {
-                        throw new InvalidOperationException("No valid nearby ghost spawn point for shower transfer.");
+                        continue;
                     }
 
                     // The target is switched before the Ghost event and ownership change so both

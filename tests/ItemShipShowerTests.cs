@@ -115,6 +115,11 @@ public sealed class ItemShipShowerTests : PluginRound
         ghost.disappearOnDelayCoroutine = ghost.StartCoroutine(Pending());
         Shower.ToggleShower();
         Stand(0, true);
+        // With no node 6 to 40 units from the target, the ghost stays and the visit is not spent.
+        Player(1).transform.position = new Vector3(500, 0, 0);
+        Steps(1);
+        Assert.Same(Player(0), ghost.hauntingPlayer);
+        Player(1).transform.position = new Vector3(-1, 0, 0);
         Steps(1);
 
         Assert.Same(Player(1), ghost.hauntingPlayer);
