@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using HarmonyLib;
 using GameNetcodeStuff;
-using Unity.Netcode;
 using UnityEngine;
 
 namespace SolraTia;

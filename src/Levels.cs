@@ -1,4 +1,3 @@
-using GameNetcodeStuff;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -5,7 +5,6 @@ using GameNetcodeStuff;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.AI;
-using UnityEngine.Assertions;
 
 namespace SolraTia
 {

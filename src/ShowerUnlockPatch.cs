@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using HarmonyLib;
-using Unity.Netcode;
 
 namespace SolraTia
 {

@@ -1,6 +1,5 @@
 // Stand-in for the game's enemies: the base class, each enemy class the plug-in names, and the
 // state that the plug-in reads or changes on them. Written from the plug-in's calls.
-using System;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
