@@ -73,7 +73,7 @@ internal static class Landings
     {
         if (!Position(outdoors, out Vector3 position))
             throw new InvalidOperationException("No valid " + (outdoors ? "outdoor" : "indoor") + " spawn point for " + typeof(T).Name);
-        NetworkObjectReference reference = RoundManager.Instance.SpawnEnemyGameObject(position, (float)s_random.Next(360), -1, Content.Enemy<T>());
+        NetworkObjectReference reference = RoundManager.Instance.SpawnEnemyGameObject(position, s_random.Next(360), -1, Content.Enemy<T>());
         if (!reference.TryGet(out NetworkObject spawned)) throw new InvalidOperationException("Spawn failed for " + typeof(T).Name);
         return spawned.GetComponent<EnemyAI>();
     }
@@ -106,7 +106,7 @@ internal static class Landings
             for (int i = 0; i < 40; i++)
             {
                 if (!Position(true, out Vector3 position)) throw new InvalidOperationException($"Only placed {i}/40 outdoor mines: no valid ground.");
-                GameObject mine = UnityEngine.Object.Instantiate(Content.s_mine, position, Quaternion.Euler(0f, (float)s_random.Next(360), 0f));
+                GameObject mine = UnityEngine.Object.Instantiate(Content.s_mine, position, Quaternion.Euler(0f, s_random.Next(360), 0f));
                 NetworkObject net = mine.GetComponentInChildren<NetworkObject>();
                 if (net == null) throw new InvalidOperationException("Landmine prefab has no NetworkObject!!");
                 net.Spawn(true);

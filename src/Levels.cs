@@ -193,7 +193,7 @@ internal static class Levels
                 Type[] allowed = [typeof(SandSpiderAI), typeof(BlobAI), typeof(CentipedeAI), typeof(SpringManAI), typeof(StingrayAI), typeof(CaveDwellerAI), typeof(FlowermanAI), typeof(NutcrackerEnemyAI)];
                 // Keeps only the listed indoor enemies, then adds any missing ones with their
                 // indoor weights.
-                l.Enemies.RemoveAll(x => !allowed.Contains(((EnemyAI)x.enemyType.enemyPrefab.GetComponent<EnemyAI>()).GetType()));
+                l.Enemies.RemoveAll(x => !allowed.Contains(x.enemyType.enemyPrefab.GetComponent<EnemyAI>().GetType()));
                 foreach (var type in allowed)
                     if (!l.Enemies.Any(x => x.enemyType == Content.s_enemies[type]))
                         l.Enemies.Add(new(Content.s_enemies[type], Content.s_indoorWeights[type]));
