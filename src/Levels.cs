@@ -175,8 +175,8 @@ internal static class Levels
         {
             case "Experimentation":
                 spawnScale = 1.5f; hazardScale = 4; MultiplyCap<FlowerSnakeEnemy>(5);
-                var multipliedStar = l.spawnableScrap.Find(x => x.spawnableItem == Content.s_sheet);
-                if (multipliedStar != null) multipliedStar.rarity *= 5;
+                var sheet = l.spawnableScrap.Find(x => x.spawnableItem == Content.s_sheet);
+                if (sheet != null) sheet.rarity *= 5;
                 Common<FlowerSnakeEnemy>(l.Enemies);
                 break;
             case "Assurance":

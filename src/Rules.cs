@@ -19,10 +19,10 @@ internal static class Rules
     internal static string MoonName(string value)
     {
         value = value.Trim();
-        int number = value.IndexOf(' ');
+        int space = value.IndexOf(' ');
         // "41 Experimentation" becomes "Experimentation"; a name whose first word is not a number
         // is returned trimmed.
-        return number > 0 && int.TryParse(value.Substring(0, number), out _) ? value.Substring(number + 1).Trim() : value;
+        return space > 0 && int.TryParse(value.Substring(0, space), out _) ? value.Substring(space + 1).Trim() : value;
     }
 
     /// <summary>
