@@ -111,7 +111,7 @@ namespace SolraTia
 
                         // The node must have navmesh within 2 units so the ghost can stand and
                         // path there.
-                        if (!NavMesh.SamplePosition(node.transform.position, out NavMeshHit hit, 2f, -1))
+                        if (!NavMesh.SamplePosition(node.transform.position, out NavMeshHit hit, 2f, NavMesh.AllAreas))
                         {
                             continue;
                         }
