@@ -10,15 +10,15 @@ namespace SolraTia;
 
 internal static class Landings
 {
-    /// <summary>
-    /// The generation number goes up on each reset; coroutines compare it to drop work from an
-    /// earlier round.
-    /// </summary>
     internal static readonly LandingEvents s_events = new();
     private static System.Random? s_random;
     private static readonly List<NetworkObject> s_mines = new();
     private static GameObject[] s_outside = Array.Empty<GameObject>();
     private static GameObject[] s_inside = Array.Empty<GameObject>();
+    /// <summary>
+    /// The generation number goes up on each reset; coroutines compare it to drop work from an
+    /// earlier round.
+    /// </summary>
     private static int s_generation;
     internal static int Generation => s_generation;
 
