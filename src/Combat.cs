@@ -52,7 +52,7 @@ internal static class DamagePatch
         if (damageNumber > 0 && __instance.IsOwner && !__instance.isPlayerDead
             && AttackScope.t_attacker is PufferAI)
         {
-            __instance.KillPlayer(UnityEngine.Vector3.zero, true, CauseOfDeath.Mauling);
+            __instance.KillPlayer(Vector3.zero, true, CauseOfDeath.Mauling);
             return false;
         }
 

@@ -29,7 +29,7 @@ static class ScrapPatch
     /// <summary>
     /// Clears the pool reference whether or not the method threw, and passes any exception on.
     /// </summary>
-    static System.Exception Finalizer(System.Exception __exception) { s_pool = null; return __exception; }
+    static Exception Finalizer(Exception __exception) { s_pool = null; return __exception; }
 
     static void AddScrap(List<Item> selected, Item original)
     {
