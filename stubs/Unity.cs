@@ -309,9 +309,3 @@ namespace UnityEngine.AI
         }
     }
 }
-
-namespace UnityEngine.Assertions
-{
-    // Only here because the plug-in names the namespace.
-    internal static class Assert { }
-}
